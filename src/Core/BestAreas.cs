@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace WheresMyLoot.Core
+{
+    // Which areas make progress on everything that is still short.
+    public sealed class BestAreas
+    {
+        public bool Found { get; internal set; }
+        /// <summary>
+        /// Defaults to an empty array, so Top is not null unless it is set to null.
+        /// </summary>
+        public IReadOnlyList<int> Top { get; internal set; } = new int[0];
+        public int MoreTied { get; internal set; }
+        public bool Everywhere { get; internal set; }
+
+        // Per-goal values behind the result, for internal use.
+        internal double[] Values { get; set; }
+    }
+}
