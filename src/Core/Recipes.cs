@@ -53,4 +53,53 @@ namespace WheresMyLoot.Core
         /// <summary>Total ingredient units per craft divided by yield.</summary>
         public double Cost => Ingredients.Sum(i => i.Count) / (double)Yield;
     }
+
+    /// <summary>
+    /// Every recipe the game knows, grouped by product. Each product's list is in the picker's
+    /// order: learned first, then fewest ingredients, then by name so the order is stable.
+    /// </summary>
+    public sealed class RecipeBook
+    {
+        public static RecipeBook Empty { get; } = new RecipeBook(Enumerable.Empty<RecipeInfo>());
+
+        private static readonly IReadOnlyList<RecipeInfo> None = new RecipeInfo[0];
+        private readonly Dictionary<string, List<RecipeInfo>> byProduct;
+
+        public RecipeBook(IEnumerable<RecipeInfo> recipes)
+        {
+            byProduct = recipes
+                .GroupBy(r => r.Product, StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => g
+                    .OrderByDescending(r => r.Learned)
+                    .ThenBy(r => r.Cost)
+                    .ThenBy(r => r.Name, StringComparer.Ordinal)
+                    .ToList(), StringComparer.Ordinal);
+        }
+
+        /// <summary>How many distinct items have at least one recipe.</summary>
+        public int ProductCount => byProduct.Count;
+
+        /// <summary>The item's recipes in picker order; empty, never null, when it has none.</summary>
+        public IReadOnlyList<RecipeInfo> For(string item) =>
+            item != null && byProduct.TryGetValue(item, out var list) ? list : None;
+
+        public bool IsCraftable(string item) => For(item).Count > 0;
+
+        /// <summary>
+        /// The recipe of that name; with no name, or one the item no longer has, the cheapest
+        /// recipe, learned or not. The instances are those in For, so the picker can find them.
+        /// </summary>
+        public RecipeInfo Resolve(string item, string recipeName)
+        {
+            var list = For(item);
+            return (recipeName != null ? list.FirstOrDefault(r => r.Name == recipeName) : null)
+                   ?? list.OrderBy(r => r.Cost).FirstOrDefault();
+        }
+    }
+
+    public static class CraftMath
+    {
+        /// <summary>Crafts needed for `need` units at `yield` per craft, rounded up; 0 when nothing is needed.</summary>
+        public static int Crafts(int need, int yield) => need <= 0 ? 0 : (need + yield - 1) / yield;
+    }
 }
