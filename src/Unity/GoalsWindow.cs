@@ -86,6 +86,8 @@ namespace WheresMyLoot.Unity
 			var p = Theme.Panel;
 			// Config opacity is held to 0.5..1, so 0.2 gives 0.5.
 			panelFill.color = new Color(p.r, p.g, p.b, Mathf.Clamp(plugin.Opacity.Value, 0.5f, 1f));
+			// Read again on every open, like the opacity, so a position edited in the .cfg applies.
+			panel.anchoredPosition = new Vector2(plugin.WindowX.Value, plugin.WindowY.Value);
 			Ui.SetText(keyLabel, plugin.OpenKey.Value.ToString());
 			Ui.SetText(ownedNote, OwnedText());
 			// A picker or confirm strip left open is dropped each time the window is shown.

@@ -104,8 +104,9 @@ namespace TMPro
         {
             if (!isFocused) return;
             Keyboard kb = Keyboard.current;
+            // A single-line field ends editing on Enter, after submitting.
             if (kb.enterKey.wasPressedThisFrame) onSubmit.Invoke(value);
-            if (kb.escapeKey.wasPressedThisFrame) DeactivateInputField();
+            if (kb.enterKey.wasPressedThisFrame || kb.escapeKey.wasPressedThisFrame) DeactivateInputField();
         }
     }
 }
