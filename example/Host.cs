@@ -61,7 +61,8 @@ namespace WheresMyLoot.Example
                     inventory.Close();
                     break;
                 case "inventory" when words.Length > 1 && words[1] == "open":
-                    inventory.Open(words.Length > 2 ? words[2] : null);
+                    // A stash by its name in the save: "Stash" is the main one, "Stash_2" has the identifier "2".
+                    inventory.Open(words.Length < 3 ? null : words[2] == "Stash" ? "" : words[2].Replace("Stash_", ""));
                     break;
                 case "key":
                     Keyboard.current.Press(KeyOf(rest));
