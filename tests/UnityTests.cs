@@ -95,7 +95,7 @@ namespace WheresMyLoot.Tests
             var font = new TMP_FontAsset("Test", "abc·");
             Assert.Equal("a·x...-?", Ui.Safe("a·×…−☃", font));
             Assert.Equal("??", Ui.Safe("☃☃", font));
-            Assert.Single(Log.ToString().Split('\n').Where(l => l.Contains("'☃'")));
+            Assert.Single(Log.ToString().Split('\n'), l => l.Contains("'☃'"));
             string plain = "plain text";
             Assert.Same(plain, Ui.Safe(plain, font));
             Assert.Equal("☃", Ui.Safe("☃", null));

@@ -79,15 +79,13 @@ namespace PerfectRandom.Sulfur.Gameplay.Input
     {
         public sealed class Actions
         {
-            private readonly InputActionMap map;
-
-            internal Actions(string name) { map = new InputActionMap(name); }
+            private readonly InputActionMap map = new InputActionMap();
 
             public InputActionMap Get() => map;
         }
 
-        public Actions Inventory { get; } = new Actions("Inventory");
-        public Actions OnFoot { get; } = new Actions("OnFoot");
-        public Actions FKeys { get; } = new Actions("FKeys");
+        public Actions Inventory { get; } = new Actions();
+        public Actions OnFoot { get; } = new Actions();
+        public Actions FKeys { get; } = new Actions();
     }
 }

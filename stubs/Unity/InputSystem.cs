@@ -50,9 +50,6 @@ namespace UnityEngine.InputSystem
 
     public sealed class InputActionMap
     {
-        public InputActionMap(string name) { this.name = name; }
-
-        public string name { get; }
         public bool enabled { get; private set; } = true;
 
         public void Enable() => enabled = true;
