@@ -75,7 +75,7 @@ namespace UnityEngine
 
         /// <summary>The first active GameObject of that name, searching every tree.</summary>
         public static GameObject Find(string name) =>
-            Transform.Roots.ToList().SelectMany(Transform.Walk).Select(x => x.Item1.gameObject)
+            Transform.WalkAll().Select(x => x.Item1.gameObject)
                 .FirstOrDefault(go => go.name == name);
 
         private void Attach(Component component)
@@ -155,6 +155,9 @@ namespace UnityEngine
             list.Add(this);
         }
 
+        /// <summary>Every tree's active transforms, in tree order.</summary>
+        internal static IEnumerable<(Transform, int)> WalkAll() => Roots.ToList().SelectMany(t => Walk(t));
+
         /// <summary>This transform and its active descendants in tree order, with their depth below it.</summary>
         internal static IEnumerable<(Transform, int)> Walk(Transform t) => Walk(t, 0);
 
@@ -199,7 +202,7 @@ namespace UnityEngine
         {
             Time.unscaledTime += FrameSeconds;
             Keyboard.current.BeginFrame();
-            var behaviours = Transform.Roots.ToList().SelectMany(Transform.Walk)
+            var behaviours = Transform.WalkAll()
                 .SelectMany(x => x.Item1.gameObject.Components.OfType<Behaviour>()).ToList();
             foreach (Behaviour b in behaviours)
                 if (b.enabled && b.gameObject.activeInHierarchy) Call(b, "Update");
