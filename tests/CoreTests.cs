@@ -60,7 +60,8 @@ namespace WheresMyLoot.Tests
         {
             var recipes = new RecipeBook(new[] { R("p", "Plate", 1, true, ("Ore", 3), ("Wood", 1), ("Cloth", 1)) });
             var book = new GoalBook();
-            book.Add("Cloth", 1);
+            var cloth = book.Add("Cloth", 1);
+            cloth.ManualDone = true;
             var plate = book.Add("Plate", 2);
             book.Add("Bandage", 1);
             book.SetShowMaterials(plate, true, recipes);
@@ -68,6 +69,8 @@ namespace WheresMyLoot.Tests
             Assert.True(book.Remove(plate, true, rows));
             Assert.Equal(new[] { "Cloth", "Ore", "Bandage" }, book.Goals.Select(g => g.Item));
             Assert.Equal(new[] { 3, 6, 1 }, book.Goals.Select(g => g.Target));
+            // Merging a kept material into a checked goal reopens it, as topping up does.
+            Assert.False(cloth.ManualDone);
             // Wood was stocked, so it stayed a material, and a material is not removed here.
             Assert.False(book.Remove(plate.Materials[1]));
         }
@@ -295,6 +298,9 @@ namespace WheresMyLoot.Tests
             Assert.Equal(new[] { "x", "y" }, rec.Picks[0].Items);
             Assert.Equal(new[] { "x" }, rec.Picks[1].Items);
             Assert.Equal(new[] { "y" }, rec.Picks[2].Items);
+            // Dust (under MinRelative of the best) adds nothing to an area's score.
+            var dust = new DropData(new[] { "A", "B" }, new Dictionary<string, double[]> { ["p"] = new double[] { 2, 0.05 } });
+            Assert.Equal(new[] { 0 }, Recommender.Recommend(new[] { Short("p") }, dust, 3).Picks.Select(p => p.Area));
         }
     }
 }

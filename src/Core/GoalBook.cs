@@ -104,7 +104,7 @@ namespace WheresMyLoot.Core
                     // This carries the row's full evaluated target, not Remaining.
                     int need = row?.Target ?? 1;
                     var already = Goals.FirstOrDefault(g => g.Item == mat.Item);
-                    if (already != null) { already.Target = Clamp(already.Target + need); continue; }
+                    if (already != null) { already.Target = Clamp(already.Target + need); already.ManualDone = false; continue; }
                     mat.Target = Clamp(need);
                     mat.ManualDone = false;
                     // The same Goal object moves up, keeping its recipe choice and open

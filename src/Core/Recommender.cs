@@ -52,7 +52,9 @@ namespace WheresMyLoot.Core
             foreach (var (_, best) in ranked)
             {
                 var relative = AreaRanking.Relative(best.Values);
-                for (int i = 0; i < score.Length && i < relative.Length; i++) score[i] += relative[i];
+                // Dust (under MinRelative) is never ranked, so it adds nothing either.
+                for (int i = 0; i < score.Length && i < relative.Length; i++)
+                    if (relative[i] >= AreaRanking.MinRelative) score[i] += relative[i];
             }
 
             var picks = Enumerable.Range(0, score.Length)
