@@ -149,9 +149,11 @@ namespace WheresMyLoot.Tests
             goal.Recipe = "p2";
             goal.ShowMaterials = true;
             goal.Materials.Add(new Goal("Ore", 6));
+            book.Add("Cloth", 2).Materials.Add(new Goal("Thread", 4));
             GoalStore.Save(path, new GoalBook());
             GoalStore.Save(path, book);
             Assert.Equal(GoalStore.ToJson(book), GoalStore.ToJson(GoalStore.Load(path)));
+            Assert.Equal("Thread", GoalStore.Load(path).Goals[1].Materials.Single().Item);
             Assert.False(File.Exists(path + ".tmp"));
             Assert.Empty(GoalStore.Load(path + ".missing").Goals);
         }

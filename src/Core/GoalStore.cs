@@ -94,11 +94,10 @@ namespace WheresMyLoot.Core
             // Optional fields are written only when set, and the reader defaults them back.
             if (g.ManualDone) o["done"] = true;
             if (!string.IsNullOrEmpty(g.Recipe)) o["recipe"] = g.Recipe;
-            if (g.ShowMaterials)
-            {
-                o["showMaterials"] = true;
-                o["materials"] = new JArray(g.Materials.Select(GoalToJson));
-            }
+            if (g.ShowMaterials) o["showMaterials"] = true;
+            // Materials are written whenever there are any, as the reader reads them regardless of
+            // the flag.
+            if (g.Materials.Count > 0) o["materials"] = new JArray(g.Materials.Select(GoalToJson));
             return o;
         }
 
