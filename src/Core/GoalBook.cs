@@ -48,7 +48,7 @@ namespace WheresMyLoot.Core
     /// Pure data + recursive evaluation; ownership is *read* (never written) through
     /// the existing inventory counter, so the game's owned-material highlighting and
     /// the goal list always agree. Materials are plain item targets the player can
-    /// edit freely — nothing is ever derived silently from a recipe (task.md §5.2.1).
+    /// edit freely — nothing is ever derived silently from a recipe.
     /// </summary>
     public sealed class GoalBook
     {
@@ -133,7 +133,7 @@ namespace WheresMyLoot.Core
         /// (Re)build an open goal's materials from its recipe, on EXPLICIT demand only
         /// (opening it or switching recipe): kept players edits for ingredients still
         /// part of the recipe, adds new ones at 1. Never called by the evaluation pass,
-        /// so a material the player deleted stays deleted until they ask (task.md §5.2.1).
+        /// so a material the player deleted stays deleted until they ask.
         /// </summary>
         public void SyncMaterials(Goal goal, RecipeBook recipes)
         {
@@ -194,7 +194,7 @@ namespace WheresMyLoot.Core
         /// <summary>
         /// Evaluate the whole list against the owned counter: flat rows in document
         /// order, a shared ownership pool so the same parked item is not counted
-        /// twice, crafts/materials *needed* per goal (yield-aware, amendment 1a).
+        /// twice, crafts/materials *needed* per goal (yield-aware).
         /// Completed goals always spend their own materials — "show done" only hides
         /// the row, it never detaches the material tree.
         /// </summary>

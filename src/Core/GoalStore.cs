@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 namespace WheresMyLoot.Core
 {
     /// <summary>
-    /// The goal list's on-disk shape (task.md §5.3): one JSON file per loot slot, in
+    /// The goal list's on-disk shape: one JSON file per loot slot, in
     /// its own folder, written through a temporary file and an atomic rename; a corrupt
     /// file degrades to an empty list instead of failing the load.
     /// </summary>
@@ -43,7 +43,7 @@ namespace WheresMyLoot.Core
             return book;
         }
 
-        /// <summary>Missing or corrupt files both yield an empty list — never an exception (task.md §5.3).</summary>
+        /// <summary>Missing or corrupt files both yield an empty list — never an exception.</summary>
         public static GoalBook Load(string path, Action<string> warn = null)
         {
             try

@@ -21,7 +21,7 @@ namespace WheresMyLoot.Core
     }
 
     /// <summary>
-    /// The add-item panel's substring search (task.md §5.2.3), pure text logic:
+    /// The add-item panel's substring search, pure text logic:
     /// case-insensitive contains against name and engine key, word-AND (every typed
     /// word must match — "gate core" finds "Teleport Gate Core (1)"), ranked so the
     /// likeliest hit is on top: exact name, then name-prefix, then start-of-a-name-word,
