@@ -338,14 +338,14 @@ namespace WheresMyLoot.Unity
             var res = new Dictionary<ItemId, int>();
             try
             {
-                SulfurSaveState idx = SulfurSaveState.active;
-                if (idx == null || idx.STASH == null)
+                SulfurSaveState save = SulfurSaveState.active;
+                if (save == null || save.STASH == null)
                 {
                     return res;
                 }
                 InventoryUI ui = StaticInstance<UIManager>.Instance?.InventoryUI;
                 var counted = new HashSet<string>(StringComparer.Ordinal);
-                foreach (var pair in idx.STASH)
+                foreach (var pair in save.STASH)
                 {
                     // The save names stashes "Stash" for the one whose identifier is empty and
                     // "Stash_<id>" for the others. For example, "Stash_2" becomes "2". Other

@@ -760,8 +760,7 @@ namespace WheresMyLoot.Unity
 			{
 				for (int i = 0; i < best.Top.Count && x < maxX - 40; i++)
 				{
-					float width = AreaChip(row, i, Model.Drops.Areas[best.Top[i]], x, y, maxX - x);
-					x += width + 5;
+					x += AreaChip(row, i, Model.Drops.Areas[best.Top[i]], x, y, maxX - x) + 5;
 				}
 
 				if (best.MoreTied > 0 && x < maxX - 40)
@@ -976,7 +975,7 @@ namespace WheresMyLoot.Unity
 		{
 			// Kept within 1..9999. Example: 5 plus a shift step gives 15; 1 minus any step stays
 			// 1.
-			addAmount = Mathf.Clamp(addAmount + dir * Step(), 1, 9999);
+			addAmount = Mathf.Clamp(addAmount + dir * Step(), 1, GoalBook.MaxTarget);
 			amountText.text = addAmount.ToString();
 		}
 

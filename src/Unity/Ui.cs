@@ -95,8 +95,8 @@ namespace WheresMyLoot.Unity
         };
 
         // Whether a font has a character, cached per (font, character).
-        static readonly Dictionary<ValueTuple<TMP_FontAsset, char>, bool> hasChar =
-            new Dictionary<ValueTuple<TMP_FontAsset, char>, bool>();
+        static readonly Dictionary<(TMP_FontAsset, char), bool> hasChar =
+            new Dictionary<(TMP_FontAsset, char), bool>();
         // Characters already logged as missing, so each is reported once.
         static readonly HashSet<char> reported = new HashSet<char>();
 
@@ -137,12 +137,12 @@ namespace WheresMyLoot.Unity
 
         static bool Has(TMP_FontAsset font, char c)
         {
-            if (hasChar.TryGetValue(ValueTuple.Create(font, c), out bool has)) return has;
+            if (hasChar.TryGetValue((font, c), out bool has)) return has;
             // tryAddCharacter can add the glyph to a dynamic font. Any exception counts as
             // missing, and that result is cached too.
             try { has = font.HasCharacter(c, searchFallbacks: true, tryAddCharacter: true); }
             catch (Exception) { has = false; }
-            hasChar[ValueTuple.Create(font, c)] = has;
+            hasChar[(font, c)] = has;
             return has;
         }
 
