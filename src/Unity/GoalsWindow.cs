@@ -238,7 +238,7 @@ namespace WheresMyLoot.Unity
 			y += 93;
 
 			BuildAddRow(frame, y);
-			y += ChildRowH;
+			y += 48;
 
 			Ui.Tab(frame, "Goals", Pad, y);
 			y += 19;
@@ -276,7 +276,7 @@ namespace WheresMyLoot.Unity
 			subtitle = Ui.Label(bar, "Subtitle", "", 14, new Color(0, 0, 0, 0.7f));
 			// 536 is just short of the key pill at 544; the subtitle is never narrower than 60.
 			// Example: a 200 wide title gives right = 228 and 308 of width.
-			Ui.Place(subtitle.rectTransform, right, 0, Mathf.Max(RowH, 536 - right), h);
+			Ui.Place(subtitle.rectTransform, right, 0, Mathf.Max(60, 536 - right), h);
 
 			var keyPill = Ui.Frame(Ui.Place(Ui.Rect("Key", bar), 544, Pad, 62, 20), Theme.Ink, Theme.Amber, 1.5f);
 			keyLabel = Ui.Text(keyPill, "F9", 12, Theme.Ink, true);
@@ -341,16 +341,16 @@ namespace WheresMyLoot.Unity
 
 			var amount = Ui.Frame(Ui.Place(Ui.Rect("Amount", inside), x, y, 104, 36), Theme.Line, Theme.Cell, 1f);
 
-			const float sideW = VariantH;
+			const float sideW = 30;
 
-			var minus = Ui.Place(Ui.Rect("Minus", amount), 0, 0, sideW, ConfirmH);
+			var minus = Ui.Place(Ui.Rect("Minus", amount), 0, 0, sideW, 34);
 			Ui.Button(minus, () => StepAmount(-1), Theme.Clear, Theme.Hover);
 			Ui.Text(minus, "−", 20, Theme.Amber, true);
 
 			amountText = Ui.Label(amount, "Value", "1", 17, Theme.Text, true, TextAlignmentOptions.Center);
-			Ui.Place(amountText.rectTransform, sideW, 0, 42, ConfirmH);
+			Ui.Place(amountText.rectTransform, sideW, 0, 42, 34);
 
-			var plus = Ui.Place(Ui.Rect("Plus", amount), sideW + 42, 0, sideW, ConfirmH);
+			var plus = Ui.Place(Ui.Rect("Plus", amount), sideW + 42, 0, sideW, 34);
 			Ui.Button(plus, () => StepAmount(1), Theme.Clear, Theme.Hover);
 			Ui.Text(plus, "+", 20, Theme.Amber, true);
 			x += 104 + 8;
@@ -503,7 +503,7 @@ namespace WheresMyLoot.Unity
 			if (rows.Count == 0)
 			{
 				Ui.Place(Ui.Label(listContent, "Empty", "No goals yet. Search for an item above and press Add.",
-					15, Theme.Text3, false, TextAlignmentOptions.Center).rectTransform, 0, VariantH, width, VariantH);
+					15, Theme.Text3, false, TextAlignmentOptions.Center).rectTransform, 0, 30, width, 30);
 				listContent.sizeDelta = new Vector2(0, 90);
 				return;
 			}
@@ -545,7 +545,7 @@ namespace WheresMyLoot.Unity
 			if (anyShown)
 			{
 				Ui.Place(Ui.Label(listContent, "AllHidden", "Everything is done (hidden).",
-					15, Theme.Text3, false, TextAlignmentOptions.Center).rectTransform, 0, VariantH, width, VariantH);
+					15, Theme.Text3, false, TextAlignmentOptions.Center).rectTransform, 0, 30, width, 30);
 				y = 90;
 			}
 
@@ -686,10 +686,10 @@ namespace WheresMyLoot.Unity
 			var value = Ui.Label(row, "Count", "", 17, r.Done ? Theme.Text3 : Theme.Amber, true, TextAlignmentOptions.Center);
 			value.richText = true;
 			value.text = $"{r.Owned} <size=13><color=#8E8A82>/ {r.Target}</color></size>";
-			Ui.Place(value.rectTransform, left, (h - ConfirmH) / 2 - 2, valW, VariantH);
+			Ui.Place(value.rectTransform, left, (h - 34) / 2 - 2, valW, 30);
 
 			// A progress bar under the number
-			var track = Ui.Place(Ui.Rect("Bar", row), left + 8, (h - ConfirmH) / 2 + 28, valW - 16, 3);
+			var track = Ui.Place(Ui.Rect("Bar", row), left + 8, (h - 34) / 2 + 28, valW - 16, 3);
 			Ui.Image(track, new Color(1, 1, 1, 0.08f));
 			// A target of 0 or less shows a full bar. Example: 3 of 8 gives 0.375 of the 54-wide
 			// track, about 20.
@@ -705,7 +705,7 @@ namespace WheresMyLoot.Unity
 			var more = Ui.Place(Ui.Rect("More", row), left, (h - 24) / 2, 22, 24);
 			Ui.Button(more, () => { Model.Book.SetTarget(r.Goal, r.Goal.Target + Step()); Changed(); }, Theme.Clear, Theme.Hover);
 			Ui.Text(more, "+", 18, Theme.Amber, true);
-			left += VariantH;
+			left += 30;
 
 			var remove = Ui.Place(Ui.Rect("Remove", row), left, (h - 24) / 2, 24, 24);
 			Ui.Button(remove, () =>
@@ -843,7 +843,7 @@ namespace WheresMyLoot.Unity
 				float alpha = v.Learned ? 1f : 0.5f;
 				Ui.Frame(Ui.Place(Ui.Rect("Radio", line), 9, 9, 12, 12), Theme.Amber, selected ? Theme.Amber : Theme.Clear, 1.5f);
 
-				float x = VariantH;
+				float x = 30;
 				foreach (var ingredient in v.Ingredients)
 				{
 					// Stops listing ingredients 150 short of the edge, leaving room for the yield,
@@ -1002,7 +1002,7 @@ namespace WheresMyLoot.Unity
 			// after it.
 			dropdown.SetAsLastSibling();
 			float width = dropdown.sizeDelta.x;
-			dropdown.sizeDelta = new Vector2(width, results.Count * ConfirmH + 2);
+			dropdown.sizeDelta = new Vector2(width, results.Count * 34 + 2);
 
 			var box = Ui.Frame(Ui.Fill(Ui.Rect("Box", dropdown), 0, 0, 0, 0), Theme.Amber, Theme.Popup, 1f);
 			// Catches clicks on the dropdown so they do not reach the list rows underneath.
@@ -1013,7 +1013,7 @@ namespace WheresMyLoot.Unity
 				var entry = results[i];
 				var item = GameBridge.Find(entry.Key);
 
-				var line = Ui.Place(Ui.Rect("Result" + i, box), 0, i * ConfirmH, width - 2, ConfirmH);
+				var line = Ui.Place(Ui.Rect("Result" + i, box), 0, i * 34, width - 2, 34);
 				Ui.Button(line, () => Add(entry.Key), i == highlight ? Theme.Hover : Theme.Clear,
 					new Color(0.984f, 0.69f, 0.251f, 0.25f));
 
