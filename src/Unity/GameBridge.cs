@@ -154,7 +154,7 @@ namespace WheresMyLoot.Unity
                 // The game reports plain quality as white, and white is taken to mean no rarity
                 // colour. That lets callers keep their own text colour instead of painting it
                 // white.
-                return color == Color.white ? (Color?)null : color;
+                return color == Color.white ? null : color;
             }
             catch (Exception)
             {
@@ -434,7 +434,7 @@ namespace WheresMyLoot.Unity
             res[id] = res.TryGetValue(id, out int c) ? c + 1 : 1;
 
         /// <summary>The item's own id, for matching it against a stash that names items by id.</summary>
-        public static ItemId? IdOf(string key) => Find(key) is { } def ? def.id : (ItemId?)null;
+        public static ItemId? IdOf(string key) => Find(key) is { } def ? def.id : null;
 
         /// <summary>
         /// The game's input maps for the inventory, on foot and the F keys, or none while the game
