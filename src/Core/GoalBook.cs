@@ -138,11 +138,11 @@ namespace WheresMyLoot.Core
         public void SyncMaterials(Goal goal, RecipeBook recipes)
         {
             // A goal not in the list is treated as its own top-level path.
-            var parent = PathTo(goal) ?? new List<Goal> { goal };
+            var path = PathTo(goal) ?? new List<Goal> { goal };
             RecipeInfo recipe = recipes.Resolve(goal.Item, goal.Recipe);
             // The path length is the goal's depth counted from 1; past MaxDepth (4) the goal is
             // closed.
-            if (recipe == null || parent.Count > MaxDepth)
+            if (recipe == null || path.Count > MaxDepth)
             {
                 goal.ShowMaterials = false;
                 goal.Materials.Clear();
@@ -150,7 +150,7 @@ namespace WheresMyLoot.Core
             }
             // Blocking every ancestor and the goal itself stops cycles such as A needing B needing
             // A.
-            var blocked = new HashSet<string>(parent.Select(g => g.Item), StringComparer.Ordinal);
+            var blocked = new HashSet<string>(path.Select(g => g.Item), StringComparer.Ordinal);
             var old = goal.Materials;
             var next = new List<Goal>();
             foreach (var ing in recipe.Ingredients)

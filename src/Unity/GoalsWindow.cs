@@ -512,7 +512,7 @@ namespace WheresMyLoot.Unity
 			int hideUnder = int.MaxValue; // done and hidden: their materials are hidden with them
 			// True until the first row is drawn, so it also tells RenderRow to leave out the
 			// separator; still true after the loop means every row was hidden.
-			bool anyShown = true;
+			bool noneShown = true;
 
 			foreach (var r in rows)
 			{
@@ -528,8 +528,8 @@ namespace WheresMyLoot.Unity
 					continue;
 				}
 
-				y = RenderRow(r, y, width, anyShown);
-				anyShown = false;
+				y = RenderRow(r, y, width, noneShown);
+				noneShown = false;
 
 				if (variantsOpen == r.Goal && r.Recipe != null)
 				{
@@ -542,7 +542,7 @@ namespace WheresMyLoot.Unity
 				}
 			}
 
-			if (anyShown)
+			if (noneShown)
 			{
 				Ui.Place(Ui.Label(listContent, "AllHidden", "Everything is done (hidden).",
 					15, Theme.Text3, false, TextAlignmentOptions.Center).rectTransform, 0, 30, width, 30);
