@@ -5,7 +5,7 @@ using System.Linq;
 namespace WheresMyLoot.Core
 {
     /// <summary>
-    /// Which areas a shown per-craft score is the best in, for the search bar.
+    /// Which areas a shown per-craft score is the best in, for a goal row's best areas.
     /// Ranks the existing drop estimate, never filters the item list (most items drop
     /// in every area). Empty/zero scores — e.g. crafting parts with no drops or only
     /// hostile spawn supplements — yield no ranking (we have no data for them).

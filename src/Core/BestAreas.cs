@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace WheresMyLoot.Core
 {
-    // Which areas make progress on everything that is still short.
+    // Where one item drops best, as AreaRanking ranks its score row.
     public sealed class BestAreas
     {
         public bool Found { get; internal set; }
@@ -13,7 +13,7 @@ namespace WheresMyLoot.Core
         public int MoreTied { get; internal set; }
         public bool Everywhere { get; internal set; }
 
-        // Per-goal values behind the result, for internal use.
+        // The item's score per area behind the result, for internal use.
         internal double[] Values { get; set; }
     }
 }
